@@ -61,9 +61,8 @@ namespace UnityEngine
             {
                 return;
             }
-            obj.transform.parent?._children.Remove(obj.transform);
-            obj.transform.parent = null;
             obj.Kill();
+            obj.transform.SetParent(null);
         }
     }
 
