@@ -186,7 +186,7 @@ namespace Quarevo.Bridge.Tests
             favorites.AddOrUpdateFavorite("fp", " ", __red);
             Assert.Empty(favorites.Favorites);
             favorites.AddOrUpdateFavorite(" ", "Blank", __red);
-            Assert.Null(favorites.GetFavorite(" "));
+            Assert.Empty(favorites.Favorites);
 
             var white = new Color(1, 1, 1);
             Assert.Equal((false, white), (favorites.GetCustomColor("fp", out var color), color));

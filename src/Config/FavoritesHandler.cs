@@ -89,8 +89,9 @@ namespace Quarevo.Bridge.Config
 
         public void AddOrUpdateFavorite(string fingerPrint, string customName, Color customColor)
         {
-            // A favourite always has a non-blank name; blank names are ignored rather than saved.
-            if (string.IsNullOrWhiteSpace(customName))
+            // A favourite always has a non-blank name and fingerprint; blank ones are ignored rather
+            // than saved.
+            if (string.IsNullOrWhiteSpace(customName) || string.IsNullOrWhiteSpace(fingerPrint))
             {
                 return;
             }
